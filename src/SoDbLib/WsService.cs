@@ -281,6 +281,7 @@ namespace SoDbLib
             // Written only after listening succeeds. Copies watching this file treat the new port
             // as a takeover.
             File.WriteAllText(_portFile, port.ToString());
+            File.WriteAllText(_versionFile, Version);
             WatchWorkFile();
             return t;
         }

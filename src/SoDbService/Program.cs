@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using Unosquare.Labs.EmbedIO;
 using Unosquare.Swan;
 using static SoDbLib.SoDbManager;
-using SoDbLib.WebsocketRpc;
 
 namespace SoDbService
 {
@@ -189,7 +188,7 @@ namespace SoDbService
                 {
                     try
                     {
-                        return Directory.EnumerateFiles(lib.Value, "*", SearchOption.AllDirectories)
+                        return Directory.EnumerateFiles(lib.Value, "*", System.IO.SearchOption.AllDirectories)
                             .Where(f => f.IndexOf(assetSeg, StringComparison.Ordinal) == -1
                             && f.IndexOf(assetSeg2, StringComparison.Ordinal) == -1
                                 );
@@ -355,7 +354,7 @@ namespace SoDbService
                 lockout.Dispose();
                 try
                 {
-                    lib.InitDb().Wait();
+                    lib.InitDb(false).Wait();
                 }
                 catch (Exception e)
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Couchbase.Lite;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Core;
 using Lucene.Net.Analysis.Standard;
@@ -64,10 +63,10 @@ namespace SoDbLib.Fts
             this.indexPath = indexPath;
             document = new Document();
 
-            idField = new StringField("id", "", Field.Store.NO);
-            itemIdField = new StringField("itemId", "", Field.Store.NO);
-            parentIdField = new StringField("parentId", "", Field.Store.NO);
-            typeField = new StringField("type", "", Field.Store.NO);
+            idField = new StringField("id", "", Field.Store.YES);
+            itemIdField = new StringField("itemId", "", Field.Store.YES);
+            parentIdField = new StringField("parentId", "", Field.Store.YES);
+            typeField = new StringField("type", "", Field.Store.YES);
             // Term vectors with positions and offsets let the highlighter rebuild the token stream
             // from the index instead of re-analysing the stored text.
             var docFieldType = new FieldType(TextField.TYPE_STORED)
