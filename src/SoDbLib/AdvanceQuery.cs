@@ -235,7 +235,7 @@ namespace SoDbLib
                 var prop = Couchbase.Lite.Query.Expression.Property(name);
                 var op = ruleObject["op"].ToObject<string>();
                 // A missing or null value is treated as an empty string.
-                var val = ruleObject["value"].ToObject<string>() ?? "";
+                var val = ruleObject["value"]?.ToObject<string>() ?? "";
 
                 if (op.StartsWith("opStr"))
                 {

@@ -433,9 +433,9 @@ namespace SoDbLib
                 var duration = properties[DbDocKeyConst.Duration] as string;
                 if (!string.IsNullOrEmpty(duration)) {
                     var value = SoUtil.ParseDurationString(duration);
-                    // The parsed duration is written back only when it equals -1; any other result
-                    // leaves the original string in place.
-                    if (Math.Abs(value - -1) < double.Epsilon) {
+                    // The parsed duration is written back unless parsing failed (-1); then the
+                    // original string stays in place.
+                    if (Math.Abs(value - -1) >= double.Epsilon) {
                         properties[DbDocKeyConst.Duration] = value;
                     }
                 }
@@ -443,8 +443,8 @@ namespace SoDbLib
         }
 
         /// <summary>
-        /// Runs FormatBeforeCommit first, so "date_" style keys it adds are then removed unless the
-        /// doctype lists them.
+        /// Runs FormatBeforeCommit first; the "date_" style keys it adds stay when the doctype lists
+        /// the key they are parsed from.
         /// </summary>
         internal static void Cleanse(IDictionary<string, object> doc)
         {
@@ -456,7 +456,7 @@ namespace SoDbLib
                 // Id and type keys are never removed, even though they are not in any doctype's
                 // set.
                 if (k == DbDocKeyConst.Id || k == DbDocKeyConst.Type) { continue; }
-                if (!propSet.Contains(k)) {
+                if (!propSet.Contains(k.TrimEnd('_'))) {
                     doc.Remove(k);
                 }
             }
@@ -503,7 +503,7 @@ namespace SoDbLib
             var dirty = false;
             foreach (var k in doc.Keys.ToArray()) {
                 if (k == DbDocKeyConst.Id || k == DbDocKeyConst.Type) { continue; }
-                if (!propSet.Contains(k)) {
+                if (!propSet.Contains(k.TrimEnd('_'))) {
                     // Removing a key counts as a change only when it held a non-empty string or a
                     // non-empty array; dropping empty or other-typed values leaves dirty false.
                     if (!string.IsNullOrEmpty(doc.GetString(k)) || doc.GetArrayCount(k) > 0) {

@@ -103,6 +103,39 @@ namespace SoDbLib.Tests
         }
     }
 
+    /// <summary>
+    /// A client with a new library open.
+    /// </summary>
+    internal sealed class OpenLibrary : IDisposable
+    {
+        internal OpenLibrary()
+        {
+            Client = new RpcClient();
+            Uuid = TestService.CreateAndOpen(Client, out var path);
+            Path = path;
+        }
+
+        internal RpcClient Client { get; }
+        internal string Uuid { get; }
+        internal string Path { get; }
+
+        internal JToken Call(string method, params object[] args) => Client.Call(method, Uuid, args);
+
+        internal string AddItem(object props) => (string)Call("addDoc", "I", JObject.FromObject(props));
+
+        public void Dispose()
+        {
+            try
+            {
+                Client.Call("closeLibrary", Uuid);
+            }
+            finally
+            {
+                Client.Dispose();
+            }
+        }
+    }
+
     internal class RpcException : Exception
     {
         internal RpcException(int code, string message) : base(message)
