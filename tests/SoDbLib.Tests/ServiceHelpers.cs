@@ -23,13 +23,14 @@ namespace SoDbLib.Tests
     {
         internal static readonly string Root = Path.Combine(Path.GetTempPath(), "sodbtests-" + Guid.NewGuid().ToString("N"));
         internal static readonly string WorkDir = Path.Combine(Root, "work");
-        private static Process _process;
 
         static TestService()
         {
+            Directory.CreateDirectory(Root);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Kill();
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Kill();
         }
+        private static Process _process;
 
         internal static string NewFolder(string name)
         {
@@ -45,6 +46,7 @@ namespace SoDbLib.Tests
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
+                WorkingDirectory = Root,
             };
             return Process.Start(info);
         }
