@@ -315,22 +315,29 @@ namespace SoDbLib
         /// </summary>
         internal void CreateDbVersionIfNeeded()
         {
-            var now = DateTime.UtcNow.UtcTimestamp();
-            var doc = Db.GetDocument(DbDocIdConst.Versions);
-            if (doc != null && now - doc.GetLong(DbDocKeyConst.VersionTime) < VersionInterval)
+            try
             {
-                return;
+                var now = DateTime.UtcNow.UtcTimestamp();
+                var doc = Db.GetDocument(DbDocIdConst.Versions);
+                if (doc != null && now - doc.GetLong(DbDocKeyConst.VersionTime) < VersionInterval)
+                {
+                    return;
+                }
+                SoUtil.CopyDirectory(Path.Combine(_path, DbName + ".cblite2"),
+                    Path.Combine(_path, "versions", now.ToString(), DbName + ".cblite2"));
+                var versions = doc?.ToMutable() ?? new MutableDocument(DbDocIdConst.Versions);
+                var history = doc?.GetArray(DbDocKeyConst.VersionHistory)?.ToList() ?? new List<object>();
+                history.Add(now);
+                versions.SetLong(DbDocKeyConst.VersionId, now);
+                versions.SetArray(DbDocKeyConst.VersionHistory, new MutableArrayObject(history));
+                versions.SetLong(DbDocKeyConst.VersionTime, now);
+                Db.Save(versions);
+                Log.Information("Library version created: {0}", now);
             }
-            SoUtil.CopyDirectory(Path.Combine(_path, DbName + ".cblite2"),
-                Path.Combine(_path, "versions", now.ToString(), DbName + ".cblite2"));
-            var versions = doc?.ToMutable() ?? new MutableDocument(DbDocIdConst.Versions);
-            var history = doc?.GetArray(DbDocKeyConst.VersionHistory)?.ToList() ?? new List<object>();
-            history.Add(now);
-            versions.SetLong(DbDocKeyConst.VersionId, now);
-            versions.SetArray(DbDocKeyConst.VersionHistory, new MutableArrayObject(history));
-            versions.SetLong(DbDocKeyConst.VersionTime, now);
-            Db.Save(versions);
-            Log.Information("Library version created: {0}", now);
+            catch (Exception e)
+            {
+                Log.Error(e, "Create library version failed");
+            }
         }
 
         #endregion
@@ -361,21 +368,15 @@ namespace SoDbLib
                 }
                 return;
             }
-            IndexText(new SoDbFtsIndexTask(assetId, itemId, "AST", text));
-        }
-
-        private void IndexText(SoDbFtsIndexTask task)
-        {
-            Fts.AddIndex(task);
-            var item = Db.GetDocument(task.ItemId);
-            if (item == null || !string.IsNullOrEmpty(item.GetString(DbDocKeyConst.Lang)) || string.IsNullOrWhiteSpace(task.Content))
+            Fts.AddIndex(new SoDbFtsIndexTask(assetId, itemId, "AST", text));
+            var item = Db.GetDocument(itemId);
+            if (item != null && string.IsNullOrEmpty(item.GetString(DbDocKeyConst.Lang)))
             {
-                return;
-            }
-            var lang = ContentExtractor.DetermineLanguage(task.Content);
-            if (lang != null)
-            {
-                Db.ApUpdate(item.ToApMutable().SetString(DbDocKeyConst.Lang, lang));
+                var lang = ContentExtractor.DetermineLanguage(text);
+                if (lang != null)
+                {
+                    Db.ApUpdate(item.ToApMutable().SetString(DbDocKeyConst.Lang, lang));
+                }
             }
         }
 
@@ -475,7 +476,7 @@ namespace SoDbLib
 
         private void IndexNote(string noteId, string itemId, string markdown)
         {
-            IndexText(new SoDbFtsIndexTask(noteId, itemId, "N", markdown ?? ""));
+            Fts.AddIndex(new SoDbFtsIndexTask(noteId, itemId, "N", markdown ?? ""));
         }
 
         private void UpdateSmartGroup(string groupId, string rule)
@@ -590,7 +591,7 @@ namespace SoDbLib
             {
                 throw new WsRpcException("Asset not found: " + assetId, 404);
             }
-            IndexText(new SoDbFtsIndexTask(assetId, itemId, "AST", content) { PdfAnnotations = annotations });
+            Fts.AddIndex(new SoDbFtsIndexTask(assetId, itemId, "AST", content) { PdfAnnotations = annotations });
             DbAnnotationUpdated?.Invoke(this, new DbAnnotationUpdatedArgs(itemId));
         }
 
