@@ -27,10 +27,23 @@ namespace SoDbLib.Tests
         static TestService()
         {
             Directory.CreateDirectory(Root);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Kill();
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => Kill();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Cleanup();
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Cleanup();
         }
         private static Process _process;
+
+        private static void Cleanup()
+        {
+            Kill();
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (Exception)
+            {
+                // ignored
+            }
+        }
 
         internal static string NewFolder(string name)
         {
