@@ -512,9 +512,10 @@ namespace SoDbLib
                     case "AST":
                         unindexed.Add(id);
                         var path = doc.GetString(DbDocKeyConst.Path) ?? "";
-                        if (Extensions.IsPathStartsWithFolder(path, "assets") && File.Exists(GetAssetFullPath(path)))
+                        var stored = Path.Combine(_path, path);
+                        if (Extensions.IsPathStartsWithFolder(path, "assets") && File.Exists(stored))
                         {
-                            files.Add(GetAssetFullPath(path));
+                            files.Add(stored);
                         }
                         break;
                     case "I":
