@@ -34,7 +34,7 @@ namespace Couchbase.Lite
         public Database(string name, DatabaseConfiguration config)
         {
             Name = name;
-            var dir = Path.Combine(config?.Directory ?? System.IO.Directory.GetCurrentDirectory(), name + ".cblite2");
+            var dir = Path.Combine(config.Directory, name + ".cblite2");
             System.IO.Directory.CreateDirectory(dir);
             _file = Path.Combine(dir, "db.json");
             if (File.Exists(_file))

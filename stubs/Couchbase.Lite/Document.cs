@@ -110,36 +110,19 @@ namespace Couchbase.Lite
 
     public sealed class Blob
     {
-        public Blob(string contentType, byte[] content)
-        {
-            ContentType = contentType;
-            Content = content;
-        }
-
-        public string ContentType { get; }
-
-        public byte[] Content { get; }
     }
 
     public interface IDictionaryObject
     {
         ICollection<string> Keys { get; }
 
-        int Count { get; }
-
         bool Contains(string key);
-
-        object GetValue(string key);
 
         string GetString(string key);
 
         int GetInt(string key);
 
         long GetLong(string key);
-
-        double GetDouble(string key);
-
-        bool GetBoolean(string key);
 
         ArrayObject GetArray(string key);
 
@@ -159,21 +142,13 @@ namespace Couchbase.Lite
 
         public ICollection<string> Keys => Body.Keys.ToList();
 
-        public int Count => Body.Count;
-
         public bool Contains(string key) => Body.ContainsKey(key);
-
-        public object GetValue(string key) => Values.Wrap(Raw(key));
 
         public string GetString(string key) => Raw(key) as string;
 
         public int GetInt(string key) => (int)Values.ToLong(Raw(key));
 
         public long GetLong(string key) => Values.ToLong(Raw(key));
-
-        public double GetDouble(string key) => Values.ToDouble(Raw(key));
-
-        public bool GetBoolean(string key) => Values.ToLong(Raw(key)) != 0;
 
         public ArrayObject GetArray(string key) => Raw(key) is List<object> l ? new ArrayObject(l) : null;
 
@@ -202,10 +177,6 @@ namespace Couchbase.Lite
 
     public sealed class MutableDocument : Document
     {
-        public MutableDocument() : this((string)null)
-        {
-        }
-
         public MutableDocument(string id) : base(id ?? Guid.NewGuid().ToString("N"), new Dictionary<string, object>())
         {
         }
@@ -249,14 +220,7 @@ namespace Couchbase.Lite
 
         public MutableDocument SetDictionary(string key, DictionaryObject value) => SetValue(key, value);
 
-        public MutableDocument SetBlob(string key, Blob value)
-        {
-            return SetValue(key, new Dictionary<string, object>
-            {
-                { "content_type", value?.ContentType },
-                { "data", value?.Content == null ? null : Convert.ToBase64String(value.Content) }
-            });
-        }
+        public MutableDocument SetBlob(string key, Blob value) => SetValue(key, value);
 
         public MutableDocument Remove(string key)
         {
@@ -278,8 +242,6 @@ namespace Couchbase.Lite
 
         public Fragment this[int index] => new Fragment(Values.Wrap(Items[index]));
 
-        public string GetString(int index) => Items[index] as string;
-
         public List<object> ToList() => Items.Select(Values.Wrap).ToList();
 
         public IEnumerator<object> GetEnumerator() => ToList().GetEnumerator();
@@ -289,10 +251,6 @@ namespace Couchbase.Lite
 
     public sealed class MutableArrayObject : ArrayObject
     {
-        public MutableArrayObject() : base(new List<object>())
-        {
-        }
-
         public MutableArrayObject(IList data) : base((List<object>)Values.Normalize(data ?? new List<object>()))
         {
         }

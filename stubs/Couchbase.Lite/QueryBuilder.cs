@@ -72,8 +72,6 @@ namespace Couchbase.Lite.Query
 
         public int GetInt(int index) => (int)Values.ToLong(Column(index));
 
-        public long GetLong(int index) => Values.ToLong(Column(index));
-
         private object Column(int index) => index < _columns.Count ? _columns[index] : null;
     }
 

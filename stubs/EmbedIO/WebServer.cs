@@ -100,8 +100,8 @@ namespace Unosquare.Labs.EmbedIO
 
         public WebServer(string[] urlPrefixes, RoutingStrategy routingStrategy, HttpListenerMode mode)
         {
-            var uri = new Uri(urlPrefixes[0].Replace("*", "0.0.0.0").Replace("+", "0.0.0.0"));
-            _address = uri.Host == "localhost" ? IPAddress.Loopback : IPAddress.Parse(uri.Host);
+            var uri = new Uri(urlPrefixes[0]);
+            _address = IPAddress.Parse(uri.Host);
             _port = uri.Port;
         }
 

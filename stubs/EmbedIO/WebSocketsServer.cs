@@ -26,10 +26,6 @@ namespace Unosquare.Labs.EmbedIO
 
     public interface IWebSocketReceiveResult
     {
-        int Count { get; }
-
-        bool EndOfMessage { get; }
-
         /// <summary>
         /// The value of System.Net.WebSockets.WebSocketMessageType.
         /// </summary>
@@ -57,14 +53,8 @@ namespace Unosquare.Labs.EmbedIO
     {
         internal ReceiveResult(WebSocketReceiveResult result)
         {
-            Count = result.Count;
-            EndOfMessage = result.EndOfMessage;
             MessageType = (int)result.MessageType;
         }
-
-        public int Count { get; }
-
-        public bool EndOfMessage { get; }
 
         public int MessageType { get; }
     }

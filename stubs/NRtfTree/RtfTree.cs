@@ -10,16 +10,12 @@ namespace Net.Pelsanex.NRtfTree.Core
     {
         public string Text { get; private set; }
 
-        /// <summary>
-        /// Returns 0 on success, as the original does.
-        /// </summary>
-        public int LoadRtfFile(string path)
+        public void LoadRtfFile(string path)
         {
             var html = RtfPipe.Rtf.ToHtml(File.ReadAllText(path));
             var doc = new HtmlDocument();
             doc.LoadHtml(html.Replace("</p>", "</p>\n").Replace("<br>", "\n"));
             Text = WebUtility.HtmlDecode(doc.DocumentNode.InnerText);
-            return 0;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace SoDbLib.Tests
 {
     public class AssetTests
     {
-        private static JArray SearchUntilFound(OpenLibrary lib, string query, bool simple = false)
+        internal static JArray SearchUntilFound(OpenLibrary lib, string query, bool simple = false)
         {
             for (var i = 0; i < 300; i++)
             {
@@ -186,7 +186,6 @@ namespace SoDbLib.Tests
                 lib.Call("addAsset", item, Write(folder, "changed.txt", "wombat"), "copy");
                 Assert.Single(SearchUntilFound(lib, "walrus"));
                 Assert.Single(SearchUntilFound(lib, "wombat"));
-                Thread.Sleep(1500);
 
                 var count = lib.Client.Events.Count;
                 var changed = Path.Combine(lib.Path, "assets", item, "changed.txt");
@@ -194,6 +193,8 @@ namespace SoDbLib.Tests
                 File.SetLastWriteTimeUtc(changed, DateTime.UtcNow.AddMinutes(1));
                 File.Delete(Path.Combine(lib.Path, "assets", item, "gone.txt"));
                 lib.Client.WaitEvent("DbUpdatedExt", null, count);
+                // A sync that the copies started may have seen part of the change; the next one sees the rest.
+                for (var i = 0; i < 300 && lib.Call("getDocs", "AST", item).Any(a => (string)a["id"] == gone); i++) Thread.Sleep(100);
                 Assert.DoesNotContain(lib.Call("getDocs", "AST", item), a => (string)a["id"] == gone);
                 Assert.Single(SearchUntilFound(lib, "yak"));
                 Assert.Empty(lib.Call("search", "walrus", false));

@@ -187,8 +187,6 @@ namespace SoDbLib.Tests
             }
         }
 
-        internal List<byte[]> BinaryReplies { get; } = new List<byte[]>();
-
         private async Task ReceiveLoop()
         {
             var buffer = new byte[1 << 16];
@@ -203,11 +201,7 @@ namespace SoDbLib.Tests
                     if (!r.EndOfMessage) continue;
                     var data = message.ToArray();
                     message.SetLength(0);
-                    if (r.MessageType == WebSocketMessageType.Binary)
-                    {
-                        lock (BinaryReplies) BinaryReplies.Add(data);
-                        continue;
-                    }
+                    if (r.MessageType == WebSocketMessageType.Binary) continue;
                     var msg = JObject.Parse(Encoding.UTF8.GetString(data));
                     if (msg["event"] != null)
                     {

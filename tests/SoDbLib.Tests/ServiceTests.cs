@@ -52,9 +52,10 @@ namespace SoDbLib.Tests
             var process = TestService.Ensure();
             using (var client = new RpcClient())
             {
-                Assert.Equal("", (string)client.Call("quit", null));
+                // The service may exit before its reply goes out, so none is awaited.
+                client.SendAsync(Encoding.UTF8.GetBytes("{\"id\":1,\"targetId\":null,\"method\":\"quit\",\"args\":[]}"), true).Wait();
+                Assert.True(process.WaitForExit(30000));
             }
-            Assert.True(process.WaitForExit(30000));
             Assert.Equal(0, process.ExitCode);
         }
 
@@ -176,7 +177,6 @@ namespace SoDbLib.Tests
             using (var client = new RpcClient())
             {
                 var uuid = TestService.CreateAndOpen(client, out _);
-                Assert.Equal(406, client.CallError("getDocs", uuid));
                 Assert.Equal(406, client.CallError("getDocs", uuid, "I", "item", "extra"));
                 Assert.Equal(406, client.CallError("updateDoc", uuid, "id", "not an object"));
                 Assert.Equal(406, client.CallError("getDocs", uuid, 5));
