@@ -53,7 +53,7 @@ namespace SoDbLib
         private class LiveQuery
         {
             private Couchbase.Lite.Query.IQuery Query { get; set; }
-            private readonly ListenerToken _lToken;
+            private ListenerToken _lToken;
             private readonly JObject _rule;
             private readonly string _groupId;
             private readonly AdvanceQuery _advQuery;
@@ -167,15 +167,7 @@ namespace SoDbLib
                 {
                     Query.Dispose();
                     Query = null;
-                    return;
                 }
-
-                // Fires when item documents change. Changes to notes or attachments arrive through
-                // the subquery listeners, which rebuild the whole query.
-                _lToken = Query.AddChangeListener((sender, args) =>
-                {
-                    _advQuery._document.OnDbSmartGroupUpdated(new SoDb.DbSmartGroupArgs(_groupId, args.Results.Select(DbDocKeyConst.ConvertResultToId).ToArray()));
-                });
             }
 
             internal void UpdateQuery(bool notifyWeb)
@@ -195,6 +187,14 @@ namespace SoDbLib
                 // Executed right away so callers get a result without waiting for the first change
                 // notification.
                 CurrentResult = Query.Execute().Select(DbDocKeyConst.ConvertResultToId).ToArray();
+
+                // Fires when item documents change. Changes to notes or attachments arrive through
+                // the subquery listeners, which rebuild the whole query and give it a new listener.
+                if (_groupId != null)
+                    _lToken = Query.AddChangeListener((sender, args) =>
+                    {
+                        _advQuery._document.OnDbSmartGroupUpdated(new SoDb.DbSmartGroupArgs(_groupId, args.Results.Select(DbDocKeyConst.ConvertResultToId).ToArray()));
+                    });
 
                 if (notifyWeb)
                     _advQuery._document.OnDbSmartGroupUpdated(new SoDb.DbSmartGroupArgs(_groupId, CurrentResult));
@@ -283,8 +283,11 @@ namespace SoDbLib
                     var dur = ParseDateString(val);
                     if (op == "opDateAfter")
                         return prop.GreaterThan(Couchbase.Lite.Query.Expression.Long(dur));
-                    // Any date op other than opDateAfter, including opDateToday, becomes "less
-                    // than".
+                    // opDateToday ignores the value: from this midnight up to the next one.
+                    if (op == "opDateToday")
+                        return prop.GreaterThan(Couchbase.Lite.Query.Expression.Long(DateTime.Today.UtcTimestamp() - 1))
+                            .And(prop.LessThan(Couchbase.Lite.Query.Expression.Long(DateTime.Today.AddDays(1).UtcTimestamp())));
+                    // Any other date op becomes "less than".
                     return prop.LessThan(Couchbase.Lite.Query.Expression.Long(dur));
                 }
 
@@ -393,6 +396,16 @@ namespace SoDbLib
 
                 IExpression[] ids;
 
+                // An item without notes or attachments counts 0. When 0 fits, the items that do not
+                // fit are listed and the IN list is negated.
+                var counted = op.Substring(5).StartsWith("Count");
+                int.TryParse(value, out var count);
+                Func<int, bool> fits = op.EndsWith("Greater") ? (Func<int, bool>)(n => n > count) : op.EndsWith("Less") ? (n => n < count) : (n => n == count);
+                var countsOut = counted && fits(0);
+                // Rows with an empty or missing item are skipped so they never enter the IN list.
+                IExpression[] ToIds(IEnumerable<Result> rows) => rows.Select(a => a.GetString(0)).Where(a => !string.IsNullOrEmpty(a))
+                    .GroupBy(a => a).Where(g => !counted || fits(g.Count()) != countsOut).Select(g => Couchbase.Lite.Query.Expression.String(g.Key)).ToArray();
+
                 if (_advQuery._subQueries.ContainsKey(subQueryId))
                     ids = _advQuery._subQueries[subQueryId].CurrentResult;
                 else
@@ -411,24 +424,23 @@ namespace SoDbLib
                     }
 
                     // Ops named Count, Empty or Match add no text filter, so they select every
-                    // item that has any note or attachment.
+                    // item that has any note or attachment; Count ops then keep the items whose
+                    // number of them fits.
                     op = op.Substring(5);
 
                     // Both "ContainsAll" and "ContainsOne" use the same LIKE pattern here.
-                    if (op.StartsWith("Contain"))
+                    if (op.StartsWith("Contain") && !op.Contains("With"))
                         criteria = criteria.And(Couchbase.Lite.Query.Function.Lower(Couchbase.Lite.Query.Expression.Property(sProp)).Like(Couchbase.Lite.Query.Expression.String("%" + value.ToLower() + "%")));
-                    else if (op.StartsWith("EndsWith"))
+                    else if (op.Contains("EndsWith"))
                         criteria = criteria.And(Couchbase.Lite.Query.Function.Lower(Couchbase.Lite.Query.Expression.Property(sProp)).Like(Couchbase.Lite.Query.Expression.String("%" + value.ToLower())));
-                    else if (op.StartsWith("StartsWith"))
+                    else if (op.Contains("StartsWith"))
                         criteria = criteria.And(Couchbase.Lite.Query.Function.Lower(Couchbase.Lite.Query.Expression.Property(sProp)).Like(Couchbase.Lite.Query.Expression.String(value.ToLower() + "%")));
 
-                    var q = SelectDistinct(SelectResult.Property("item"))
+                    var q = (counted ? Select(SelectResult.Property("item")) : SelectDistinct(SelectResult.Property("item")))
                                     .From(DataSource.Database(_advQuery.Db))
                                     .Where(criteria);
                     
-                    // Rows with an empty or missing item are skipped so they never enter the IN
-                    // list.
-                    ids = q.Execute().Select(a => a.GetString(0)).Where(a => !string.IsNullOrEmpty(a)).Select(Couchbase.Lite.Query.Expression.String).ToArray();
+                    ids = ToIds(q.Execute());
 
                     // Only live groups keep the subquery; one-off evaluations dispose it after a
                     // single run.
@@ -437,7 +449,7 @@ namespace SoDbLib
                         var qToken = q.AddChangeListener((sender, args) =>
                         {
                             var subQuery = _advQuery._subQueries[subQueryId];
-                            subQuery.CurrentResult = args.Results.Select(a => a.GetString(0)).Where(a => !string.IsNullOrEmpty(a)).Select(Couchbase.Lite.Query.Expression.String).ToArray();
+                            subQuery.CurrentResult = ToIds(args.Results);
 
                             foreach (var liveQuery in subQuery.DependBy)
                             {
@@ -457,8 +469,9 @@ namespace SoDbLib
                 }
 
                 var qExpr = Couchbase.Lite.Query.Expression.Property("id").In(ids);
-                // op has already lost its prefix, so "...Not" ops wrap the IN list in NOT.
-                return op.Contains("Not") ? Couchbase.Lite.Query.Expression.Not(qExpr) : qExpr;
+                // "...Not" ops wrap the IN list in NOT. "Empty" ops, and the counts that an item
+                // without any fits, list the items to leave out.
+                return op.Contains("Not") != (op.Contains("Empty") || countsOut) ? Couchbase.Lite.Query.Expression.Not(qExpr) : qExpr;
             }
         }
 

@@ -296,7 +296,14 @@ namespace SoDbLib
 
         internal void OnDbSmartGroupUpdated(DbSmartGroupArgs args)
         {
-            DbSmartGroupUpdated?.Invoke(this, args);
+            var handler = DbSmartGroupUpdated;
+            if (handler == null)
+            {
+                // Init announces the smart groups before the lock wrapper subscribes.
+                SoUtil.SetTimeout(() => DbSmartGroupUpdated?.Invoke(this, args), 500);
+                return;
+            }
+            handler(this, args);
         }
 
         internal void OnDbUpdatedExt()
@@ -648,7 +655,9 @@ namespace SoDbLib
         }
 
         /// <summary>
-        /// Puts the backup in place of the database and reopens it; the version list is kept.
+        /// Puts the backup in place of the database and reopens it; the version list is kept. The
+        /// index then drops the notes and assets of the replaced database and takes those of the
+        /// backup; an asset whose file is gone is skipped.
         /// </summary>
         public void RestoreVersion(long ctime)
         {
@@ -658,6 +667,7 @@ namespace SoDbLib
                 throw new WsRpcException("Version not found: " + ctime, 404);
             }
             var versions = Db.GetDocument(DbDocIdConst.Versions)?.ToDictionary();
+            var indexed = QueryType("N").Concat(QueryType("AST")).Select(r => r.GetDictionary(DbName).GetString(DbDocKeyConst.Id)).ToList();
             _advQuery.Dispose();
             Db.Close();
             var current = Path.Combine(_path, DbName + ".cblite2");
@@ -669,6 +679,26 @@ namespace SoDbLib
                 Db.Save(new MutableDocument(DbDocIdConst.Versions, versions));
             }
             ClearUsageCache();
+            if (indexed.Count > 0)
+            {
+                Fts.DeleteIndex(indexed);
+            }
+            foreach (var row in QueryType("N").Concat(QueryType("AST")))
+            {
+                var doc = row.GetDictionary(DbName);
+                var id = doc.GetString(DbDocKeyConst.Id);
+                var itemId = doc.GetString(DbDocKeyConst.Item);
+                if (doc.GetString(DbDocKeyConst.Type) == "N")
+                {
+                    IndexNote(id, itemId, doc.GetString(DbDocKeyConst.Markdown));
+                    continue;
+                }
+                var file = new FileInfo(GetAssetFullPath(doc.GetString(DbDocKeyConst.Path)));
+                if (file.Exists)
+                {
+                    IndexAsset(id, itemId, file).Wait();
+                }
+            }
             Log.Information("Library restored to {0}", ctime);
             DbRestored?.Invoke(this, new DbRestoredArgs(ctime));
         }

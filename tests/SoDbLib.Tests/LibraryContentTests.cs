@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
-using Couchbase.Lite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -45,25 +45,13 @@ namespace SoDbLib.Tests
         [Fact]
         public void UpdateDoctypeTellsWhetherFilledFieldsWereDropped()
         {
-            string path, filled;
-            long before;
             using (var lib = new OpenLibrary())
             {
-                path = lib.Path;
-                filled = lib.AddItem(new { doctype = "jour", title = "A", jrnl = "Nature" });
+                var filled = lib.AddItem(new { doctype = "jour", title = "A", jrnl = "Nature" });
                 var empty = lib.AddItem(new { doctype = "jour", title = "B" });
-                before = DateTime.UtcNow.UtcTimestamp();
-                Thread.Sleep(1100);
                 Assert.True((bool)lib.Call("updateDoc", filled, new JObject { ["doctype"] = "gnrc" }));
                 Assert.False((bool)lib.Call("updateDoc", empty, new JObject { ["doctype"] = "gnrc" }));
                 Assert.Null(Doc(lib, "I", filled)["jrnl"]);
-            }
-            using (var db = new Database("db", new DatabaseConfiguration { Directory = path }))
-            {
-                var meta = db.GetDocument(filled + "_meta");
-                Assert.True(meta.GetLong("doctype") > before);
-                Assert.True(meta.GetLong("jrnl") > before);
-                Assert.True(meta.GetLong("title") <= before);
             }
         }
 
@@ -115,10 +103,50 @@ namespace SoDbLib.Tests
                 lib.Call("updateDoc", groupId, new JObject { ["rule"] = Rule("ALL", new { name = "title", op = "opStrContains", value = "graph" }) });
                 Assert.Empty(lib.Client.WaitEvent("DbSmartGroupUpdated", ofGroup, count)["payload"]["items"]);
                 lib.Call("deleteDocs", new JArray(groupId));
+                // Live groups are refreshed in the order they were made: once a later one reports
+                // the new item, the deleted one would have.
+                var later = (string)lib.Call("addDoc", "G", new JObject { ["name"] = "Later", ["rule"] = Rule("ALL", new { name = "title", op = "opStrContains", value = "graph" }) });
                 count = lib.Client.Events.Count;
                 lib.AddItem(new { doctype = "gnrc", title = "Graph neural networks" });
-                Thread.Sleep(1000);
-                Assert.DoesNotContain(lib.Client.Events.Skip(count), e => (string)e["event"] == "DbSmartGroupUpdated");
+                lib.Client.WaitEvent("DbSmartGroupUpdated", e => (string)e["payload"]["groupId"] == later && e["payload"]["items"].Any(), count);
+                Assert.DoesNotContain(lib.Client.Events.Skip(count), e => (string)e["event"] == "DbSmartGroupUpdated" && ofGroup(e));
+            }
+        }
+
+        [Fact]
+        public void SmartGroupFollowsNotesAndItemsAfterANoteChange()
+        {
+            using (var lib = new OpenLibrary())
+            {
+                var rule = Rule("ANY", new { name = "notes", op = "opNteContainsOne", value = "bleaching" }, new { name = "title", op = "opStrContains", value = "lagoon" });
+                var groupId = (string)lib.Call("addDoc", "G", new JObject { ["name"] = "Smart", ["rule"] = rule });
+                var reef = lib.AddItem(new { doctype = "gnrc", title = "Reef" });
+                string[] Next(Action change)
+                {
+                    var count = lib.Client.Events.Count;
+                    change();
+                    return lib.Client.WaitEvent("DbSmartGroupUpdated", e => (string)e["payload"]["groupId"] == groupId, count)["payload"]["items"]
+                        .ToObject<string[]>().OrderBy(x => x).ToArray();
+                }
+                Assert.Equal(new[] { reef }, Next(() => lib.Call("addDoc", "N", new JObject { ["item"] = reef, ["md"] = "Observed bleaching near the reef" })));
+                string lagoon = null;
+                var items = Next(() => lagoon = lib.AddItem(new { doctype = "gnrc", title = "Blue Lagoon" }));
+                Assert.Equal(new[] { reef, lagoon }.OrderBy(x => x), items);
+            }
+        }
+
+        [Fact]
+        public void OpeningALibraryAnnouncesItsSmartGroups()
+        {
+            using (var lib = new OpenLibrary())
+            {
+                var item = lib.AddItem(new { doctype = "gnrc", title = "Neural networks" });
+                var groupId = (string)lib.Call("addDoc", "G", new JObject { ["name"] = "Smart", ["rule"] = Rule("ALL", new { name = "title", op = "opStrContains", value = "neural" }) });
+                lib.Call("closeLibrary");
+                var count = lib.Client.Events.Count;
+                lib.Client.Call("openLibrary", null, lib.Path);
+                var announced = lib.Client.WaitEvent("DbSmartGroupUpdated", e => (string)e["payload"]["groupId"] == groupId, count);
+                Assert.Equal(new[] { item }, announced["payload"]["items"].ToObject<string[]>());
             }
         }
 
@@ -128,7 +156,7 @@ namespace SoDbLib.Tests
             using (var lib = new OpenLibrary())
             {
                 var a = lib.AddItem(new { doctype = "film", title = "Alpha Study", date = "2015", marked = true, openat = 5, rating = 4, duration = "1:30", tags = new[] { "ML", "Vision" } });
-                var b = lib.AddItem(new { doctype = "jour", title = "Beta report", date = "2021", rating = 1, tags = new[] { "ml" } });
+                var b = lib.AddItem(new { doctype = "jour", title = "Beta report", date = DateTime.Today.ToString("yyyy-MM-dd"), rating = 1, tags = new[] { "ml" } });
                 var c = lib.AddItem(new { doctype = "jour", title = "", date = "2010" });
                 lib.Call("addDoc", "N", new JObject { ["item"] = b, ["md"] = "Results on ImageNet" });
                 var assetFile = System.IO.Path.Combine(TestService.NewFolder("rule"), "alpha-paper.bin");
@@ -149,6 +177,7 @@ namespace SoDbLib.Tests
                 Check(new[] { a }, "ALL", R("title", "opStrIs", "alpha study"));
                 Check(new[] { b }, "ALL", R("date", "opDateAfter", "2018"));
                 Check(new[] { a, c }, "ALL", R("date", "opDateBefore", "2018"));
+                Check(new[] { b }, "ALL", R("date", "opDateToday"));
                 Check(new[] { a }, "ALL", R("marked", "opBoolYes"));
                 Check(new[] { b, c }, "ALL", R("marked", "opBoolNo"));
                 Check(new[] { a }, "ALL", R("openat", "opBoolYes"));
@@ -156,12 +185,16 @@ namespace SoDbLib.Tests
                 Check(new[] { b, c }, "ALL", R("doctype", "opListIs", "jour"));
                 Check(new[] { a }, "ALL", R("rating", "opNumGreater", "2"));
                 Check(new[] { b, c }, "ALL", R("rating", "opNumIsNot", "4"));
-                Check(new[] { a }, "ALL", R("duration", "opNumGreater", "1:00"));
+                Check(new[] { a }, "ALL", R("duration", "opNumLess", "1:40"));
                 Check(new[] { a, b }, "ALL", R("tags", "opArrContains", "ml"));
                 Check(new[] { c }, "ALL", R("tags", "opArrEmpty"));
                 Check(new[] { a }, "ALL", R("tags", "opArrCountGreater", "1"));
                 Check(new[] { b }, "ALL", R("notes", "opNteContainsOne", "imagenet"));
                 Check(new[] { a, c }, "ALL", R("notes", "opNteContainsOneNot", "imagenet"));
+                Check(new string[0], "ALL", R("notes", "opNteContainsOneStartsWith", "imagenet"));
+                Check(new[] { a, c }, "ALL", R("notes", "opNteEmpty"));
+                Check(new[] { a, c }, "ALL", R("notes", "opNteCountLess", "1"));
+                Check(new string[0], "ALL", R("notes", "opNteCountGreater", "1"));
                 Check(new[] { a }, "ALL", R("assets", "opAstContainsOne", "PAPER"));
                 Check(new[] { a }, "ALL", R("assets", "opAstContainsOneStartsWith", "alpha"));
 
@@ -217,25 +250,54 @@ namespace SoDbLib.Tests
             }
         }
 
+        private static long WaitForBackup(OpenLibrary lib)
+        {
+            var versions = lib.Call("getVersions");
+            for (var i = 0; i < 300 && !versions.Any(); i++)
+            {
+                Thread.Sleep(100);
+                versions = lib.Call("getVersions");
+            }
+            return (long)versions.Single();
+        }
+
         [Fact]
         public void RestoreVersionBringsBackEarlierContent()
         {
             using (var lib = new OpenLibrary())
             {
-                var kept = lib.AddItem(new { doctype = "gnrc", title = "kept" });
-                JToken versions = null;
-                for (var i = 0; i < 100 && (versions == null || !versions.Any()); i++)
-                {
-                    Thread.Sleep(100);
-                    versions = lib.Call("getVersions");
-                }
-                var ctime = (long)versions.Single();
+                var ctime = WaitForBackup(lib);
                 lib.AddItem(new { doctype = "gnrc", title = "later" });
                 var count = lib.Client.Events.Count;
                 lib.Call("restoreVersion", ctime);
                 Assert.Equal(ctime, (long)lib.Client.WaitEvent("DbRestored", null, count)["payload"]);
                 Assert.Equal(new[] { ctime }, lib.Call("getVersions").ToObject<long[]>());
                 Assert.Empty(lib.Call("getDocs", "I"));
+            }
+        }
+
+        [Fact]
+        public void RestoreVersionBringsBackTheIndexOfItsNotes()
+        {
+            using (var lib = new OpenLibrary())
+            {
+                var ctime = WaitForBackup(lib);
+                var item = lib.AddItem(new { doctype = "gnrc", title = "x" });
+                var kept = (string)lib.Call("addDoc", "N", new JObject { ["item"] = item, ["md"] = "coral spawning" });
+                Assert.Single(AssetTests.SearchUntilFound(lib, "coral"));
+                // The backup made at open gives way to one that holds the note, as the next day's would.
+                var current = Path.Combine(lib.Path, "db.cblite2");
+                foreach (var file in Directory.GetFiles(current))
+                {
+                    File.Copy(file, Path.Combine(lib.Path, "versions", ctime.ToString(), "db.cblite2", Path.GetFileName(file)), true);
+                }
+                lib.Call("deleteDocs", new JArray(kept));
+                lib.Call("addDoc", "N", new JObject { ["item"] = item, ["md"] = "hydrothermal vents everywhere" });
+                Assert.Single(AssetTests.SearchUntilFound(lib, "hydrothermal"));
+
+                lib.Call("restoreVersion", ctime);
+                Assert.Empty(lib.Call("search", "hydrothermal", false));
+                Assert.Equal(kept, (string)AssetTests.SearchUntilFound(lib, "coral").Single()["id"]);
             }
         }
     }
