@@ -43,11 +43,14 @@ namespace NTextCat
         }
 
         /// <summary>
-        /// Closest language first; the second item is the distance.
+        /// Closest language first; the second item is the distance. None when the text shares no
+        /// n-gram with any sample.
         /// </summary>
         public IEnumerable<Tuple<LanguageInfo, double>> Identify(string text)
         {
             var profile = Profile(text);
+            if (!_languages.Any(l => profile.Keys.Any(l.Item2.ContainsKey)))
+                return Enumerable.Empty<Tuple<LanguageInfo, double>>();
             return _languages
                 .Select(l => Tuple.Create(l.Item1, (double)profile.Sum(g => l.Item2.TryGetValue(g.Key, out var rank) ? Math.Abs(rank - g.Value) : ProfileSize)))
                 .OrderBy(t => t.Item2)

@@ -69,11 +69,13 @@ namespace SoDbLib.Tests
                 {
                     Tuple.Create(Write(folder, "a.txt", "plain alpaca text"), "alpaca"),
                     Tuple.Create(Write(folder, "b.txt", "Un café à Zürich, très élégant, où l'on boit beaucoup de thé.", Encoding.GetEncoding(1252)), "zürich"),
+                    Tuple.Create(Write(folder, "b2.txt", "Die Küstenerosion nimmt zu."), "küstenerosion"),
                     Tuple.Create(Write(folder, "c.html", "<html><head><script>var scripted = 1;</script></head><body><p>bonobo page</p></body></html>"), "bonobo"),
                     Tuple.Create(Write(folder, "d.xml", "<?xml version=\"1.0\"?><root><v>cassowary</v></root>"), "cassowary"),
                     Tuple.Create(Write(folder, "e.rtf", @"{\rtf1\ansi{\fonttbl\f0\fswiss Helvetica;}\f0\pard dugong story\par}"), "dugong"),
                     Tuple.Create(TestFiles.Docx(folder, "echidna document"), "echidna"),
                     Tuple.Create(TestFiles.Xlsx(folder, "flamingo"), "flamingo"),
+                    Tuple.Create(TestFiles.Xlsx(folder, "flamingoria", true), "flamingoria"),
                     Tuple.Create(TestFiles.Pptx(folder, "gecko slide"), "gecko"),
                     Tuple.Create(TestFiles.Epub(folder, "hedgehog chapter"), "hedgehog"),
                     Tuple.Create(TestFiles.Pdf(folder, "i.pdf", "ibis printed words"), "ibis"),
@@ -106,14 +108,20 @@ namespace SoDbLib.Tests
                 var english = lib.AddItem(new { doctype = "gnrc", title = "en" });
                 var chinese = lib.AddItem(new { doctype = "gnrc", title = "zh" });
                 var set = lib.AddItem(new { doctype = "gnrc", title = "set", lang = "deu" });
+                var russian = lib.AddItem(new { doctype = "gnrc", title = "ru" });
+                var digits = lib.AddItem(new { doctype = "gnrc", title = "digits" });
                 var text = Write(folder, "en.txt", "The results of the experiment show that the method works well on every data set we tried.");
                 lib.Call("addAsset", english, text, "link");
                 lib.Call("addAsset", set, text, "link");
                 lib.Call("addAsset", chinese, Write(folder, "zh.txt", "我们研究自然语言处理的方法，并在多个数据集上进行了实验。"), "link");
+                lib.Call("addAsset", russian, Write(folder, "ru.txt", "Результаты эксперимента показывают, что метод хорошо работает на всех наборах данных."), "link");
+                lib.Call("addAsset", digits, Write(folder, "digits.txt", "3.14159 2.71828 1.41421 1.73205"), "link");
                 var items = lib.Call("getDocs", "I").Cast<JObject>().ToDictionary(i => (string)i["id"]);
                 Assert.Equal("eng", (string)items[english]["lang"]);
                 Assert.Equal("zho", (string)items[chinese]["lang"]);
                 Assert.Equal("deu", (string)items[set]["lang"]);
+                Assert.Equal("rus", (string)items[russian]["lang"]);
+                Assert.Equal("", (string)items[digits]["lang"]);
                 Assert.Equal(chinese, (string)SearchUntilFound(lib, "自然语言").Single()["itemId"]);
             }
         }

@@ -26,16 +26,24 @@ namespace SoDbLib.Tests
             return path;
         }
 
-        internal static string Xlsx(string folder, string text)
+        /// <summary>
+        /// A shared string is kept in the workbook's table, as Excel and LibreOffice save text.
+        /// </summary>
+        internal static string Xlsx(string folder, string text, bool shared = false)
         {
-            var path = Path.Combine(folder, "sheet.xlsx");
+            var path = Path.Combine(folder, shared ? "shared.xlsx" : "sheet.xlsx");
             using (var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
             {
                 var workbook = doc.AddWorkbookPart();
                 workbook.Workbook = new S.Workbook();
+                if (shared)
+                {
+                    workbook.AddNewPart<SharedStringTablePart>().SharedStringTable = new S.SharedStringTable(new S.SharedStringItem(new S.Text(text)));
+                }
                 var sheet = workbook.AddNewPart<WorksheetPart>();
-                sheet.Worksheet = new S.Worksheet(new S.SheetData(new S.Row(
-                    new S.Cell { DataType = S.CellValues.String, CellValue = new S.CellValue(text) })));
+                sheet.Worksheet = new S.Worksheet(new S.SheetData(new S.Row(shared
+                    ? new S.Cell { DataType = S.CellValues.SharedString, CellValue = new S.CellValue("0") }
+                    : new S.Cell { DataType = S.CellValues.String, CellValue = new S.CellValue(text) })));
                 workbook.Workbook.AppendChild(new S.Sheets(new S.Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = "One" }));
             }
             return path;

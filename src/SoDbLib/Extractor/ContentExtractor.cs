@@ -210,9 +210,11 @@ namespace SoDbLib.Extractor
                         // comma becomes the row's newline, e.g. "1,2," becomes "1,2\n".
                         foreach (var cell in row.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>())
                         {
-                            // Only the stored value is read, so shared-string cells give their
-                            // string index rather than their text.
-                            sb.Append(cell.CellValue?.Text);
+                            // A shared-string cell stores the index of its text in the workbook's
+                            // shared-string table.
+                            sb.Append(cell.DataType?.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.SharedString
+                                ? spreadsheetDoc.WorkbookPart.SharedStringTablePart.SharedStringTable.ElementAt(int.Parse(cell.CellValue.Text)).InnerText
+                                : cell.CellValue?.Text);
                             sb.Append(",");
                         }
                         if (cells.Any())
@@ -473,9 +475,10 @@ namespace SoDbLib.Extractor
                     process.Start();
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
-                    // Exited can fire before all redirected lines are delivered, so trailing
-                    // output may be missing.
+                    // Exited can fire before all redirected lines are delivered; WaitForExit also
+                    // waits for the output to end.
                     evt.WaitOne();
+                    process.WaitForExit();
                     if (exitCode != 0)
                     {
                         lock (error)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using JiebaNet.Segmenter;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.TokenAttributes;
@@ -13,6 +14,10 @@ namespace SoDbLib.Fts
     internal class MultiplexAnalyzer : Analyzer
     {
         private static readonly JiebaSegmenter Segmenter = new JiebaSegmenter();
+        /// <summary>
+        /// A run of Chinese characters, or a run of other letters, marks and digits.
+        /// </summary>
+        private static readonly Regex Runs = new Regex(@"(\p{IsCJKUnifiedIdeographs}+)|[\p{L}\p{M}\p{N}-[\p{IsCJKUnifiedIdeographs}]]+");
 
         protected override TokenStreamComponents CreateComponents(string fieldName, TextReader reader)
         {
@@ -50,7 +55,9 @@ namespace SoDbLib.Fts
                 _end = CorrectOffset(text.Length);
                 lock (Segmenter)
                 {
-                    _tokens = Segmenter.Tokenize(text).Where(t => t.Word.Any(char.IsLetterOrDigit)).ToArray();
+                    _tokens = Runs.Matches(text).Cast<Match>().SelectMany(m => m.Groups[1].Success
+                        ? Segmenter.Tokenize(m.Value).Select(t => new JiebaNet.Segmenter.Token(t.Word, m.Index + t.StartIndex, m.Index + t.EndIndex))
+                        : new[] { new JiebaNet.Segmenter.Token(m.Value, m.Index, m.Index + m.Length) }).ToArray();
                 }
                 _next = 0;
             }
