@@ -84,7 +84,23 @@ namespace SoDbLib
         public event EventHandler<DbRestoredArgs> DbRestored;
         public event EventHandler<DbShutdownArgs> DbShuttingDown;
         public event EventHandler<EventArgs> DbUpdatedExt;
-        public event EventHandler<DbSmartGroupArgs> DbSmartGroupUpdated;
+        public event EventHandler<DbSmartGroupArgs> DbSmartGroupUpdated
+        {
+            add
+            {
+                lock (_unannounced)
+                {
+                    _dbSmartGroupUpdated += value;
+                    // Init announces the smart groups before the lock wrapper subscribes.
+                    _unannounced.ForEach(args => value(this, args));
+                    _unannounced.Clear();
+                }
+            }
+            remove
+            {
+                lock (_unannounced) _dbSmartGroupUpdated -= value;
+            }
+        }
         public event EventHandler<EventArgs> DbFtsUpdated;
         public event EventHandler<DbNeedExtractPdfArgs> DbNeedExtractPdf;
         public event EventHandler<DbAnnotationUpdatedArgs> DbAnnotationUpdated;
@@ -102,6 +118,8 @@ namespace SoDbLib
         private AdvanceQuery _advQuery;
         private SyncManager _sync;
         private Dictionary<string, object> _usageCache;
+        private EventHandler<DbSmartGroupArgs> _dbSmartGroupUpdated;
+        private readonly List<DbSmartGroupArgs> _unannounced = new List<DbSmartGroupArgs>();
 
         internal string Uuid { get; }
         internal string ShortUuid => Uuid.Substring(0, 8);
@@ -296,12 +314,15 @@ namespace SoDbLib
 
         internal void OnDbSmartGroupUpdated(DbSmartGroupArgs args)
         {
-            var handler = DbSmartGroupUpdated;
-            if (handler == null)
+            EventHandler<DbSmartGroupArgs> handler;
+            lock (_unannounced)
             {
-                // Init announces the smart groups before the lock wrapper subscribes.
-                SoUtil.SetTimeout(() => DbSmartGroupUpdated?.Invoke(this, args), 500);
-                return;
+                handler = _dbSmartGroupUpdated;
+                if (handler == null)
+                {
+                    _unannounced.Add(args);
+                    return;
+                }
             }
             handler(this, args);
         }

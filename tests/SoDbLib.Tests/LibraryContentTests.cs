@@ -138,15 +138,20 @@ namespace SoDbLib.Tests
         [Fact]
         public void OpeningALibraryAnnouncesItsSmartGroups()
         {
+            string path, item, groupId;
             using (var lib = new OpenLibrary())
             {
-                var item = lib.AddItem(new { doctype = "gnrc", title = "Neural networks" });
-                var groupId = (string)lib.Call("addDoc", "G", new JObject { ["name"] = "Smart", ["rule"] = Rule("ALL", new { name = "title", op = "opStrContains", value = "neural" }) });
-                lib.Call("closeLibrary");
-                var count = lib.Client.Events.Count;
-                lib.Client.Call("openLibrary", null, lib.Path);
-                var announced = lib.Client.WaitEvent("DbSmartGroupUpdated", e => (string)e["payload"]["groupId"] == groupId, count);
+                path = lib.Path;
+                item = lib.AddItem(new { doctype = "gnrc", title = "Neural networks" });
+                groupId = (string)lib.Call("addDoc", "G", new JObject { ["name"] = "Smart", ["rule"] = Rule("ALL", new { name = "title", op = "opStrContains", value = "neural" }) });
+            }
+            TestService.Kill();
+            using (var client = new RpcClient())
+            {
+                var uuid = (string)client.Call("openLibrary", null, path)["uuid"];
+                var announced = client.WaitEvent("DbSmartGroupUpdated", e => (string)e["payload"]["groupId"] == groupId);
                 Assert.Equal(new[] { item }, announced["payload"]["items"].ToObject<string[]>());
+                client.Call("closeLibrary", uuid);
             }
         }
 
