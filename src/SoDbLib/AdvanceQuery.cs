@@ -448,12 +448,16 @@ namespace SoDbLib
                     {
                         var qToken = q.AddChangeListener((sender, args) =>
                         {
-                            var subQuery = _advQuery._subQueries[subQueryId];
-                            subQuery.CurrentResult = ToIds(args.Results);
-
-                            foreach (var liveQuery in subQuery.DependBy)
+                            lock (_advQuery._liveQueries)
                             {
-                                _advQuery._markLiveQueryChanged(liveQuery);
+                                // Gone when its last group was removed meanwhile.
+                                if (!_advQuery._subQueries.TryGetValue(subQueryId, out var subQuery)) return;
+                                subQuery.CurrentResult = ToIds(args.Results);
+
+                                foreach (var liveQuery in subQuery.DependBy)
+                                {
+                                    _advQuery._markLiveQueryChanged(liveQuery);
+                                }
                             }
                         });
                         _advQuery._subQueries.Add(subQueryId, new SubQuery { CurrentResult = ids, Query = q, LToken = qToken });
@@ -516,7 +520,10 @@ namespace SoDbLib
                 {
                     try
                     {
-                        new LiveQuery(a.Item1, a.Item2, this, true);
+                        lock (_liveQueries)
+                        {
+                            new LiveQuery(a.Item1, a.Item2, this, true);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -528,8 +535,11 @@ namespace SoDbLib
 
         internal string[] QueryItems(string rule)
         {
-            var q = new LiveQuery(null, rule, this, false);
-            return q.CurrentResult;
+            lock (_liveQueries)
+            {
+                var q = new LiveQuery(null, rule, this, false);
+                return q.CurrentResult;
+            }
         }
 
         /// <summary>
@@ -538,9 +548,12 @@ namespace SoDbLib
         /// </summary>
         internal string[] UpdateLiveQuery(string groupId, string rule)
         {
-            RemoveLiveQuery(groupId);
-            var lq = new LiveQuery(groupId, rule, this, false);
-            return lq.CurrentResult;
+            lock (_liveQueries)
+            {
+                RemoveLiveQuery(groupId);
+                var lq = new LiveQuery(groupId, rule, this, false);
+                return lq.CurrentResult;
+            }
         }
 
         internal void RemoveLiveQuery(string groupId)
@@ -601,8 +614,10 @@ namespace SoDbLib
 
                     lock (_liveQueries)
                     {
+                        // A group removed since it was marked has nothing left to rebuild.
                         foreach (var g in groups)
-                            _liveQueries[g].UpdateQuery(true);
+                            if (_liveQueries.TryGetValue(g, out var lq))
+                                lq.UpdateQuery(true);
                     }
                 }, 50);
             }

@@ -47,7 +47,8 @@ namespace SoDbLib
             newdoc.SetLong("_mtime", mtime);
             db.Save(newdoc);
 
-            var metaDoc = db.GetDocument(newdoc.Id + "_meta")?.ToMutable();
+            using (var meta = db.GetDocument(newdoc.Id + "_meta"))
+            using (var metaDoc = meta?.ToMutable())
             if (metaDoc != null)
             {
                 foreach (var col in doc.ModifiedKeys)
@@ -108,7 +109,8 @@ namespace SoDbLib
             foreach (var a in ids)
             {
                 if (a is string id)
-                    ApDelete(db, db.GetDocument(id));
+                    using (var d = db.GetDocument(id))
+                        ApDelete(db, d);
             }
         }
 
@@ -134,7 +136,8 @@ namespace SoDbLib
             newdoc.Dispose();
 
             // Id is read after Dispose, so it must remain readable on a disposed document.
-            var metaDoc = db.GetDocument(newdoc.Id + "_meta")?.ToMutable();
+            using (var meta = db.GetDocument(newdoc.Id + "_meta"))
+            using (var metaDoc = meta?.ToMutable())
             if (metaDoc != null)
             {
                 metaDoc.SetData(new Dictionary<string, object>

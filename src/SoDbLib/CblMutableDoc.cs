@@ -149,14 +149,13 @@ namespace SoDbLib
             return true;
         }
         /// <summary>
-        /// Removes every element equal to data. Any null element in the array would throw on
-        /// Equals.
+        /// Removes every element equal to data; null elements are compared too.
         /// </summary>
         internal bool RemoveArray(string key, object data)
         {
             var arr = Entity.GetArray(key);
             if (arr == null) return false;
-            SetArray(key, new MutableArrayObject(arr.Where(a => !a.Equals(data)).ToList()));
+            SetArray(key, new MutableArrayObject(arr.Where(a => !Equals(a, data)).ToList()));
             return true;
         }
         /// <summary>

@@ -23,11 +23,16 @@ namespace SoDbLib
             public bool IsDisposed { get; private set; }
 
             /// <summary>
-            /// Only the flag is guarded; a second Dispose releases the underlying lock again.
+            /// The lock is released once; a handle purged by CloseDb may still be disposed by its
+            /// owner later.
             /// </summary>
             public void Dispose()
             {
-                IsDisposed = true;
+                lock (this)
+                {
+                    if (IsDisposed) return;
+                    IsDisposed = true;
+                }
                 _lock.Dispose();
             }
 
@@ -198,10 +203,12 @@ namespace SoDbLib
 
             if (newDbPath != null)
             {
+                // A database not yet inited at another path is dropped and opened at the new one.
+                if (newDbPath != UserDbPath) Db = null;
                 UserDbPath = newDbPath;
             }
 
-            // Reopens after CloseDb or a failed init, both of which set Db to null.
+            // Reopens after CloseDb, a failed init or a new path, all of which set Db to null.
             if (Db == null)
             {
                 Log.Debug("DB not found when init-ing.");
@@ -281,6 +288,7 @@ namespace SoDbLib
                 theDb.DbShuttingDown -= SoDatabase_DbShuttingDown;
                 theDb.DbUpdatedExt -= SoDatabase_DbUpdatedExt;
                 theDb.DbSmartGroupUpdated -= SoDatabase_DbSmartGroupUpdated;
+                theDb.DbFtsUpdated -= SoDatabase_DbFtsUpdated;
                 Db.DbNeedExtractPdf -= SoDatabase_DbNeedExtractPdf;
                 Db.DbAnnotationUpdated -= SoDatabase_DbAnnotationUpdated;
                 // Detaches the database so a later InitDb creates a new SoDb.

@@ -190,7 +190,7 @@ namespace SoDbLib
             _userSession.TryGetValue(user, out var userKeys);
             lock (_dbHistory)
             {
-                if (_userSession.Values.Count(s => s.ContainsKey(libraryId)) > 1)
+                if (_userSession.Any(s => !Equals(s.Key, user) && s.Value.ContainsKey(libraryId)))
                 {
                     Log.Information("Library is still in-use.");
                     userKeys?.TryRemove(libraryId, out _);

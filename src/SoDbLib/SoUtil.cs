@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -129,9 +130,8 @@ namespace SoDbLib
             do
             {
                 index++;
-                // The forward slash is used whatever the platform; a name with no directory part
-                // yields a leading "/".
-                new_filename = $"{directory}/{file_title}{index}{file_ext}";
+                // A name with no directory part stays without one.
+                new_filename = Path.Combine(directory, $"{file_title}{index}{file_ext}");
             } while (exists(new_filename));
 
             return new_filename;
@@ -342,10 +342,10 @@ namespace SoDbLib
                 }
             };
 
-            timer.Enabled = true;
-            // The timer is registered after it is enabled, so a very short delay can fire before
-            // the entry exists; the action is then skipped and the entry is never removed.
+            // The timer is registered before it is enabled, so even a very short delay finds the
+            // entry.
             TimeoutCache[id] = timer;
+            timer.Enabled = true;
             return id;
         }
 
@@ -361,13 +361,20 @@ namespace SoDbLib
         public static int SetInterval(Action action, double timeoutMs)
         {
             var id = Interlocked.Increment(ref _timeoutId);
-            // AutoReset is off and the timer is restarted only after the action returns, so runs
-            // never overlap and each gap is measured from the end of the previous run.
+            // AutoReset is off and the timer is restarted only after the action ends, even by an
+            // exception, so runs never overlap and each gap is measured from the end of the
+            // previous run.
             var timer = new Timer(timeoutMs) { AutoReset = false };
             timer.Elapsed += (sender, e) =>
             {
-                action();
-                timer.Start();
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    timer.Start();
+                }
             };
 
             timer.Start();
@@ -412,7 +419,7 @@ namespace SoDbLib
 
             try {
                 var units = durationStr.Replace(',', '.')
-                    .Split(':').Select(Convert.ToDouble).Reverse().ToArray();
+                    .Split(':').Select(u => Convert.ToDouble(u, CultureInfo.InvariantCulture)).Reverse().ToArray();
                 // More than four fields index past this array and throw, so the result is -1, as
                 // it is for any non-numeric field.
                 var multiplier = new double[] { 1, 60, 3600, 24 * 3600 };

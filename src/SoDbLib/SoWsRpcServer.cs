@@ -172,9 +172,11 @@ namespace SoDbLib
             protected override void OnClientDisconnected(IWebSocketContext context)
             {
                 // Queue data is dropped after the RPC cleanup, so sends made during cleanup still
-                // find their context.
+                // find their context; the sends still queued then fail.
                 rpc.OnClientDisconnected(context);
-                contextDataMap.TryRemove(context, out _);
+                if (contextDataMap.TryRemove(context, out var data))
+                    lock (data)
+                        data.schedulePayload.ForEach(p => p.Item1.TrySetException(new Exception("ContextInvalid")));
             }
 
             protected override void OnFrameReceived(

@@ -38,17 +38,20 @@ namespace SoDbLib
             // Reset before the task is queued so IsSyncing is already true when StartSync returns.
             SyncDoneEvent.Reset();
             Task.Run(() => {
-                Manager.Doc.CreateDbVersionIfNeeded();
+                try {
+                    Manager.Doc.CreateDbVersionIfNeeded();
 
-                var synced = Sync();
-                if (synced != null && synced.Count > 0) {
-                    Manager.Doc.ClearUsageCache();
-                    Manager.Doc.OnDbUpdatedExt();
+                    var synced = Sync();
+                    if (synced != null && synced.Count > 0) {
+                        Manager.Doc.ClearUsageCache();
+                        Manager.Doc.OnDbUpdatedExt();
+                    }
+                } catch (Exception e) {
+                    Serilog.Log.Error(e, "Endpoint sync failed: {0}", this);
                 }
 
                 // The event is set before the manager is told, so a waiter is released before the
-                // next endpoint starts. If Sync throws, neither step runs and the manager stays
-                // blocked on this endpoint.
+                // next endpoint starts; a failed sync still reaches both steps.
                 SyncDoneEvent.Set();
                 Manager.EndpointSyncDone(this);
             });
@@ -131,9 +134,8 @@ namespace SoDbLib
         public void EndpointSyncDone(SyncEndpoint endpoint)
         {
             lock (_locker) {
-                // A finished endpoint leaves the queue and must set IsSyncReady again to run
-                // another pass.
-                _readyEndpoint.Remove(endpoint);
+                // The endpoint left the queue when it started, so a request made while it ran
+                // stays queued for another pass.
                 if (_activeEndpoint == endpoint) {
                     _activeEndpoint = null;
                 }
@@ -151,8 +153,9 @@ namespace SoDbLib
             lock (_locker) {
                 if (_activeEndpoint != null) { return; }
                 if (_readyEndpoint.Count == 0) { return; }
-                ep = _readyEndpoint[0];
-                if (!_syncEnabled && ep != UserLibEp) { return; }
+                ep = _syncEnabled ? _readyEndpoint[0] : _readyEndpoint.Find(e => e == UserLibEp);
+                if (ep == null) { return; }
+                _readyEndpoint.Remove(ep);
                 _activeEndpoint = ep;
             }
             // StartSync is called outside the lock because it calls back into the manager when the

@@ -191,7 +191,7 @@ namespace SoDbService
                         return Directory.EnumerateFiles(lib.Value, "*", System.IO.SearchOption.AllDirectories)
                             .Where(f => f.IndexOf(assetSeg, StringComparison.Ordinal) == -1
                             && f.IndexOf(assetSeg2, StringComparison.Ordinal) == -1
-                                );
+                                ).ToList();
                     }
                     catch
                     {
@@ -203,7 +203,7 @@ namespace SoDbService
                 {
                     try
                     {
-                        using (var fs = new FileStream(p, FileMode.Open))
+                        using (var fs = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
                             var size = fs.Length;
                             Log.Debug($"[PreWarm] {p}, size: {size}.");

@@ -96,6 +96,7 @@ namespace SoDbLib.Tests
                 Assert.Empty(lib.Call("search", "scripted", false));
                 Assert.Single(SearchUntilFound(lib, "ibis words", true));
                 Assert.Empty(lib.Call("search", "alpaca ibis", true));
+                Assert.Empty(lib.Call("search", "(alpaca \"ibis", false));
             }
         }
 

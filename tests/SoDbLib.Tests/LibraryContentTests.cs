@@ -43,6 +43,26 @@ namespace SoDbLib.Tests
         }
 
         [Fact]
+        public void DurationIsReadAlikeInACommaCulture()
+        {
+            TestService.Kill();
+            Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+            try
+            {
+                using (var lib = new OpenLibrary())
+                {
+                    var id = lib.AddItem(new { doctype = "film", title = "Reel", duration = "1:30.5" });
+                    Assert.Equal(90.5, (double)Doc(lib, "I", id)["duration"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LC_ALL", null);
+                TestService.Kill();
+            }
+        }
+
+        [Fact]
         public void UpdateDoctypeTellsWhetherFilledFieldsWereDropped()
         {
             using (var lib = new OpenLibrary())

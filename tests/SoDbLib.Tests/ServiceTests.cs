@@ -120,6 +120,7 @@ namespace SoDbLib.Tests
             using (var second = new RpcClient())
             {
                 var uuid = TestService.CreateAndOpen(first, out var path);
+                Assert.Equal("StillInUse", (string)second.Call("closeLibrary", uuid)["status"]);
                 second.Call("openLibrary", null, path);
                 Assert.Equal("StillInUse", (string)first.Call("closeLibrary", uuid)["status"]);
                 var before = second.Events.Count;

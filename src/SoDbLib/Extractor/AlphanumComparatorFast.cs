@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Numerics;
 
 namespace SoDbLib.Extractor;
 
@@ -80,12 +81,12 @@ public class AlphanumComparatorFast : IComparer
 
             int result;
 
-            // Numbers are compared by value, so "07" and "7" tie here and the final length check
-            // decides.
+            // Numbers are compared by value, however many digits they have, so "07" and "7" tie
+            // here and the final checks decide.
             if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
             {
-                int thisNumericChunk = int.Parse(str1);
-                int thatNumericChunk = int.Parse(str2);
+                BigInteger thisNumericChunk = BigInteger.Parse(str1);
+                BigInteger thatNumericChunk = BigInteger.Parse(str2);
                 result = thisNumericChunk.CompareTo(thatNumericChunk);
             }
             else
@@ -101,8 +102,10 @@ public class AlphanumComparatorFast : IComparer
             }
         }
 
-        // When every compared chunk ties, the shorter string sorts first. For example, "a07" vs
-        // "a7" gives 3 - 2 = 1.
+        // When every compared chunk ties, a string with text left sorts last, so "a07" comes
+        // before "a7b". Otherwise the shorter string sorts first: "a07" vs "a7" gives 3 - 2 = 1.
+        if (marker1 < len1) return 1;
+        if (marker2 < len2) return -1;
         return len1 - len2;
     }
 }

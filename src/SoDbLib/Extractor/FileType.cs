@@ -91,9 +91,8 @@ namespace SoDbLib.Extractor
         /// <returns>Hash code.</returns>
         public override int GetHashCode()
         {
-            // The hash is the reference hash, so two equal instances can hash differently and
-            // hash-based collections may treat them as distinct.
-            return base.GetHashCode();
+            // Built from the same fields as Equals, so equal instances hash alike.
+            return (Extension, Mime).GetHashCode();
         }
 
         /// <summary>

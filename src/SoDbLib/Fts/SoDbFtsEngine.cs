@@ -167,6 +167,9 @@ namespace SoDbLib.Fts
 
         private void FtsTaskHandler(SoDbFtsIndexTask task, object context)
         {
+            // The old queue may still drain after Release swapped in a new one; both share the one
+            // document and its fields.
+            lock (document)
             try
             {
                 _FtsAddTaskDocToDb(task);
@@ -214,15 +217,20 @@ namespace SoDbLib.Fts
         /// </summary>
         internal static SoDbFtsEngine Acquire(string indexPath)
         {
-            if (!_engines.TryGetValue(indexPath, out var engine))
+            // Under the same lock as the disposal in Release, so an engine is either kept alive or
+            // already gone from the map.
+            lock (_engines)
             {
-                Log.Debug("[FTS] Creating new fts for {0}", indexPath);
-                engine = new SoDbFtsEngine(indexPath);
-                _engines[indexPath] = engine;
-            }
+                if (!_engines.TryGetValue(indexPath, out var engine))
+                {
+                    Log.Debug("[FTS] Creating new fts for {0}", indexPath);
+                    engine = new SoDbFtsEngine(indexPath);
+                    _engines[indexPath] = engine;
+                }
 
-            engine._acquired = true;
-            return engine;
+                engine._acquired = true;
+                return engine;
+            }
         }
 
         /// <summary>
@@ -251,12 +259,15 @@ namespace SoDbLib.Fts
                     writer.WaitForMerges();
                     Log.Debug("[FTS] Merge done.");
                 }
-                if (!_acquired)
+                lock (_engines)
                 {
-                    _engines.TryRemove(indexPath, out var engine);
-                    searchManager.Dispose();
-                    analyzer.Dispose();
-                    writer.Dispose();
+                    if (!_acquired)
+                    {
+                        _engines.TryRemove(indexPath, out var engine);
+                        searchManager.Dispose();
+                        analyzer.Dispose();
+                        writer.Dispose();
+                    }
                 }
             });
         }
@@ -357,7 +368,17 @@ namespace SoDbLib.Fts
                 queryString = '"' + queryString + "\"~4";
             }
             
-            Query query = queryParser.Parse(queryString);
+            Query query;
+            try
+            {
+                query = queryParser.Parse(queryString);
+            }
+            catch (ParseException ex)
+            {
+                // Text the parser cannot read, such as an unbalanced quote, finds nothing.
+                Log.Error(ex, "[FTS] Search err");
+                return new List<FtsSearchResult>();
+            }
             Log.Debug($"[FTS Query Debug] Query: {query}");
 
             var searcher = searchManager.Acquire();
