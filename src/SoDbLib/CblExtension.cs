@@ -147,7 +147,6 @@ namespace SoDbLib
                 });
 
                 db.Save(metaDoc);
-                metaDoc.Dispose();
             }
         }
 
